@@ -23,6 +23,16 @@ namespace LorneVo
         [CommandMethod("РазмещениеОтметок")]
         public void MarkMove()
         {
+            //Вызов менеджера лицензии lornevo
+            if (!RMMethods.RMLic.licenseChekLMFWM())
+            {
+                return;
+            }
+            MarkMoveAfterLicense();
+        }
+
+        internal void MarkMoveAfterLicense()
+        {
             Teigha.DatabaseServices.Database acCurDb = null;
             Editor acEd = null;
             Document acDoc = null;
@@ -30,11 +40,6 @@ namespace LorneVo
             acDoc = Application.DocumentManager.MdiActiveDocument;
             acCurDb = acDoc.Database;
             acEd = acDoc.Editor;
-            //Вызов менеджера лицензии lornevo
-            if (!RMMethods.RMLic.licenseChekLMFWM())
-            {
-                return;
-            }
 
             Teigha.DatabaseServices.LayerTableRecord staticLayer = new LayerTableRecord();
             string staticObjectType = "";
@@ -293,13 +298,13 @@ namespace LorneVo
 
                         textRotate = MTextTemp.Rotation;
                         textMarkTemp = MTextTemp.Text;
+                        MTextTemp.SetAttachmentMovingLocation(AttachmentPoint.BottomLeft);
                         textPoint = MTextTemp.Location;
 
                         rotateTemp = MTextTemp.Rotation;
 
                         textHeight = MTextTemp.ActualHeight;
                         textWidth = MTextTemp.ActualWidth;
-                        MTextTemp.SetAttachmentMovingLocation(AttachmentPoint.BottomLeft);
                     }
 
                     if (isTextOrMtextTemp)

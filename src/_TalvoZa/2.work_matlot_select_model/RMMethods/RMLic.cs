@@ -92,7 +92,7 @@ namespace RMMethods
                     }
                 }
             }
-            catch (ManagementException)
+            catch (Exception ex) when (ex is ManagementException || ex is NotImplementedException)
             {
                 _dS = "ошибка активации создания ключа";
 
@@ -160,8 +160,7 @@ namespace RMMethods
 
             string computerName = GetHDDStaticSerialDiskC();
             var codeBase = Assembly.GetExecutingAssembly().CodeBase;
-            var wreckBase = System.IO.Path.GetDirectoryName(codeBase);
-            wreckBase = wreckBase.Substring(6);
+            var wreckBase = System.IO.Path.GetDirectoryName(new Uri(codeBase).LocalPath);
             wreckBase = wreckBase + @"\geotoporlic.txt";
             FileInfo licFile = new FileInfo(wreckBase);
             string stringOut = string.Empty;
@@ -377,8 +376,7 @@ namespace RMMethods
 
             string computerName = GetHDDStaticSerialDiskC();
             var codeBase = Assembly.GetExecutingAssembly().CodeBase;
-            var wreckBase = System.IO.Path.GetDirectoryName(codeBase);
-            wreckBase = wreckBase.Substring(6);
+            var wreckBase = System.IO.Path.GetDirectoryName(new Uri(codeBase).LocalPath);
             wreckBase = wreckBase + @"\geotoporlic.txt";
             FileInfo licFile = new FileInfo(wreckBase);
             string stringOut = string.Empty;
