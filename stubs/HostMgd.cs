@@ -71,15 +71,14 @@ namespace HostMgd.EditorInput
     public class PromptEntityOptions
     {
         private readonly List<Tuple<Type, bool>> allowedClasses = new List<Tuple<Type, bool>>();
-        private string rejectMessage = "";
 
         public PromptEntityOptions(string message) { Message = message; }
         public string Message { get; }
         public bool AllowObjectOnLockedLayer { get; set; }
-        public void SetRejectMessage(string message) { rejectMessage = message; }
+        public void SetRejectMessage(string message) { RejectMessage = message; }
         public void AddAllowedClass(Type type, bool exactMatch) { allowedClasses.Add(Tuple.Create(type, exactMatch)); }
 
-        internal string RejectMessage => rejectMessage;
+        internal string RejectMessage { get; private set; } = "";
         internal bool Allows(Entity entity) => allowedClasses.Count == 0 ||
             allowedClasses.Any(c => c.Item2 ? entity.GetType() == c.Item1 : c.Item1.IsInstanceOfType(entity));
     }

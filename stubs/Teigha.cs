@@ -297,9 +297,10 @@ namespace Teigha.DatabaseServices
         public double ActualWidth => Text.Split('\n').Max(l => l.Length) * 0.8 * TextHeight;
         public double ActualHeight => Text.Split('\n').Length * TextHeight;
 
-        // Левый нижний угол текста при нынешней точке вставки.
-        private Point3d Corner => attachment == AttachmentPoint.BottomLeft ? Location
-            : new Point3d(Location.X, Location.Y - ActualHeight, Location.Z).RotateBy(Rotation, Vector3d.ZAxis, Location);
+        // Левый нижний угол текста без поворота и с поворотом вокруг точки вставки.
+        private Point3d UnturnedCorner => attachment == AttachmentPoint.BottomLeft ? Location
+            : new Point3d(Location.X, Location.Y - ActualHeight, Location.Z);
+        private Point3d Corner => UnturnedCorner.RotateBy(Rotation, Vector3d.ZAxis, Location);
 
         // Меняет точку привязки, перенося Location так, что текст остается на месте.
         public void SetAttachmentMovingLocation(AttachmentPoint value)
@@ -310,11 +311,7 @@ namespace Teigha.DatabaseServices
                 : new Point3d(corner.X, corner.Y + ActualHeight, corner.Z).RotateBy(Rotation, Vector3d.ZAxis, corner);
         }
 
-        internal override Point3d[] Outline()
-        {
-            Point3d corner = Corner.RotateBy(-Rotation, Vector3d.ZAxis, Location);
-            return Box(corner, ActualWidth, ActualHeight, Rotation, Location);
-        }
+        internal override Point3d[] Outline() => Box(UnturnedCorner, ActualWidth, ActualHeight, Rotation, Location);
     }
 
     public class DBPoint : Entity
