@@ -383,8 +383,10 @@ namespace Teigha.DatabaseServices
         internal override string DxfName => "MLINE";
         public int NumberOfVertices => vertices.Count;
         public Point3d VertexAt(int index) => vertices[index];
+        public bool IsClosed { get; set; }
         public void AppendSegment(Point3d newVertex) => vertices.Add(newVertex);
-        public Point3d GetClosestPointTo(Point3d givenPoint, bool extend, bool excludeCaps) => Curve.ClosestOnPolyline(givenPoint, vertices.ToArray());
-        internal override Point3d[] Outline() => vertices.ToArray();
+        public Point3d GetClosestPointTo(Point3d givenPoint, bool extend, bool excludeCaps) => Curve.ClosestOnPolyline(givenPoint, Outline());
+        // У замкнутой мультилинии есть и замыкающий сегмент - от последней вершины к первой.
+        internal override Point3d[] Outline() => (IsClosed ? vertices.Append(vertices[0]) : vertices).ToArray();
     }
 }

@@ -50,6 +50,9 @@ namespace GeoTopoR.Tests
             ObjectId boxed = plan.Mark(150, "25.00", out ObjectId boxedPoint);
             plan.Line(140, 1, 160, 1);
             plan.Line(140, -1, 160, -1);
+            //Линий рядом нет, отметку перекрывает блок не из списка скрываемых
+            ObjectId covered = plan.Mark(200, "30.00", out _);
+            plan.Add(new BlockReference(new Point3d(201, 1, 0), "Скважина"));
 
             string output = Plan.Run(() => new GeoTopoRAppNcadMarks().MarkMoveAfterLicense(), $"{free.Handle}\n{freePoint.Handle}\n\n");
 
@@ -67,6 +70,37 @@ namespace GeoTopoR.Tests
                 Assert.Equal("0 невидимый", flagged.Layer);
             }
             Assert.Equal(new Point3d(150.5, 0.5, 0), ((DBText)boxed.GetObject(OpenMode.ForRead)).Position);
+            Extents3d coveredBounds = ((Entity)covered.GetObject(OpenMode.ForRead)).Bounds.Value;
+            Assert.True(coveredBounds.MaxPoint.Y < 1 || coveredBounds.MinPoint.Y > 1);
+        }
+
+        [Fact]
+        public void MarksTurnAlongMultilines()
+        {
+            Plan plan = new Plan();
+            ObjectId sample = plan.Mark(0, "10.00", out ObjectId samplePoint);
+            //Ломаная мультилиния пересекает отметку; ближе всего к отметке ее наклонный сегмент
+            ObjectId nearBent = plan.Mark(250, "30.00", out _);
+            Mline bent = new Mline();
+            foreach (Point3d vertex in new[] { new Point3d(246, -5, 0), new Point3d(256, 5, 0), new Point3d(266, 5, 0) })
+                bent.AppendSegment(vertex);
+            plan.Add(bent);
+            //Точка отметки лежит на замыкающем сегменте замкнутой мультилинии
+            ObjectId onClosing = plan.Mark(300, "35.00", out _);
+            Mline closed = new Mline { IsClosed = true };
+            foreach (Point3d vertex in new[] { new Point3d(295, -5, 0), new Point3d(310, -5, 0), new Point3d(305, 5, 0) })
+                closed.AppendSegment(vertex);
+            plan.Add(closed);
+
+            Plan.Run(() => new GeoTopoRAppNcadMarks().MarkMoveAfterLicense(), $"{sample.Handle}\n{samplePoint.Handle}\n\n");
+
+            //Отметка повернута вдоль сегмента и стоит над ним, как у примера
+            foreach ((ObjectId id, double x) in new[] { (nearBent, 250.0), (onClosing, 300.0) })
+            {
+                DBText mark = (DBText)id.GetObject(OpenMode.ForRead);
+                Assert.Equal(Math.PI / 4, mark.Rotation, 9);
+                Assert.Equal(0, mark.Position.DistanceTo(new Point3d(x, Math.Sqrt(0.5), 0)), 9);
+            }
         }
 
         [Fact]

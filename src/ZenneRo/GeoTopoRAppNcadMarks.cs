@@ -548,13 +548,13 @@ namespace LorneVo
                             {
                                 //Ищем линейные объекты рядом с отметкой
                                 PromptSelectionResult psr1 = acEd.SelectCrossingPolygon(ptTempColl1, filterOtherSh);
-                                if (psr1.Status != PromptStatus.OK)
+                                if (psr1.Status != PromptStatus.OK && psr1.Status != PromptStatus.Error)
                                 {
                                     counter = 10;
                                     continue;
                                 }
 
-                                ObjectIdCollection selIdCollection3 = new ObjectIdCollection(psr1.Value.GetObjectIds()); //выбранные
+                                ObjectIdCollection selIdCollection3 = psr1.Status == PromptStatus.OK ? new ObjectIdCollection(psr1.Value.GetObjectIds()) : new ObjectIdCollection(); //выбранные
 
                                 List<double> distances = new List<double>();
 
@@ -665,7 +665,7 @@ namespace LorneVo
                                         distances1.Insert(i1, markCenterPoint.DistanceTo(mlineTempSh.VertexAt(i1)));
                                     }
 
-                                    int indexMinDist1 = distances1.IndexOf(distances.Min());
+                                    int indexMinDist1 = distances1.IndexOf(distances1.Min());
                                     if (indexMinDist1 <= 0)
                                     {
                                         indexMinDist1 = indexMinDist1 * (-1);
@@ -673,8 +673,9 @@ namespace LorneVo
 
                                     Teigha.Geometry.Point3d valuet1 = pointTempColl[indexMinDist1];
                                     pointTempColl.RemoveAt(indexMinDist1);
+                                    distances1.RemoveAt(indexMinDist1);
 
-                                    indexMinDist1 = distances1.IndexOf(distances.Min());
+                                    indexMinDist1 = distances1.IndexOf(distances1.Min());
                                     if (indexMinDist1 <= 0)
                                     {
                                         indexMinDist1 = indexMinDist1 * (-1);

@@ -197,9 +197,9 @@ namespace RMMethods
             if (line is Mline mline)
             {
                 Point3d cp = mline.GetClosestPointTo(point, false, false);
-                for (int i = 0; i < mline.NumberOfVertices - 1; i++)
+                for (int i = 0; i < mline.NumberOfVertices - (mline.IsClosed ? 0 : 1); i++)
                 {
-                    Point3d a = mline.VertexAt(i), b = mline.VertexAt(i + 1);
+                    Point3d a = mline.VertexAt(i), b = mline.VertexAt((i + 1) % mline.NumberOfVertices);
                     if (a != b && Math.Abs(a.DistanceTo(cp) + cp.DistanceTo(b) - a.DistanceTo(b)) < 1e-6)
                     {
                         der = b - a;
