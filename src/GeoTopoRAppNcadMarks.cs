@@ -232,13 +232,13 @@ namespace LorneVo
                 using (Teigha.DatabaseServices.Transaction tr = acCurDb.TransactionManager.StartTransaction())
                 {
                     //Создаем два селекшн фильтра: все объекты кроме штриховок и линейные объекты
-                    SelectionFilter filterLinear = new SelectionFilter(new TypedValue[] {
+                    SelectionFilter filterNotHatch = new SelectionFilter(new TypedValue[] {
                                                         new TypedValue((int)DxfCode.Operator, "<NOT"), // Logical NOT
                                                             new TypedValue((int)DxfCode.Start, "HATCH"),
                                                         new TypedValue((int)DxfCode.Operator, "NOT>")    // end of the NOT filter
                                                         }
                                                     );
-                    SelectionFilter filterOtherSh = new SelectionFilter(new TypedValue[] {
+                    SelectionFilter filterLinear = new SelectionFilter(new TypedValue[] {
                                                         new TypedValue((int)DxfCode.Operator, "<OR"), // Logical OR
                                                             new TypedValue((int)DxfCode.Start, "POLYLINE"),
                                                             new TypedValue((int)DxfCode.Start, "MLINE"),
@@ -359,32 +359,32 @@ namespace LorneVo
                             {
                                 if (selIdCollection[z].ObjectClass.DxfName == "POINT")
                                 {
-                                    DBPoint Point = selIdCollection[z].GetObject(OpenMode.ForWrite) as DBPoint;
+                                    DBPoint point = selIdCollection[z].GetObject(OpenMode.ForWrite) as DBPoint;
 
-                                    Teigha.Geometry.Point3d markPointPoint = Point.Position;
+                                    Teigha.Geometry.Point3d markPointPoint = point.Position;
                                     double markPointMarkHeight = Math.Round(markPointPoint.Z, 2);
 
                                     if (markPointMarkHeight == markHeight || markPointMarkHeight == markHeight - 0.01
                                         || markPointMarkHeight == markHeight + 0.01)
                                     {
                                         pointTempId = selIdCollection[z];
-                                        pointTempPoint = Point.Position;
+                                        pointTempPoint = point.Position;
                                     }
                                 }
                                 else if (selIdCollection[z].ObjectClass.DxfName == "INSERT")
                                 {
-                                    BlockReference Point = selIdCollection[z].GetObject(OpenMode.ForWrite) as BlockReference;
+                                    BlockReference pointBlock = selIdCollection[z].GetObject(OpenMode.ForWrite) as BlockReference;
 
-                                    Teigha.Geometry.Point3d markPointPoint = Point.Position;
+                                    Teigha.Geometry.Point3d markPointPoint = pointBlock.Position;
                                     double markPointMarkHeight = Math.Round(markPointPoint.Z, 2);
 
                                     if ((markPointMarkHeight == markHeight
                                         || markPointMarkHeight == markHeight - 0.01
                                         || markPointMarkHeight == markHeight + 0.01)
-                                        && Point.Name == blockName)
+                                        && pointBlock.Name == blockName)
                                     {
                                         pointTempId = selIdCollection[z];
-                                        pointTempPoint = Point.Position;
+                                        pointTempPoint = pointBlock.Position;
                                         break;
                                     }
                                 }
@@ -392,7 +392,7 @@ namespace LorneVo
                         }
                     }
 
-                    ObjectId idLoneTemp = new ObjectId();
+                    ObjectId idLineTemp = new ObjectId();
 
                     if (!pointTempId.IsNull)
                     {
@@ -412,14 +412,14 @@ namespace LorneVo
                         ptTempCollm1.Add(CrossingPolygonMethod1Point1);
                         ptTempCollm1.Add(CrossingPolygonMethod1Point2);
                         ptTempCollm1.Add(CrossingPolygonMethod1Point3);
-                        PromptSelectionResult psrp1 = acEd.SelectCrossingPolygon(ptTempCollm1, filterOtherSh);
+                        PromptSelectionResult psrp1 = acEd.SelectCrossingPolygon(ptTempCollm1, filterLinear);
 
 
                         if (psrp1.Status == PromptStatus.OK)
                         {
-                            idLoneTemp = new ObjectIdCollection(psrp1.Value.GetObjectIds())[0];
-                            counter = RMMethods.RM.MoveAndRotateMarkAroundPointAlongLine(tr, objectIdCollectionPoints[i], idLoneTemp,
-                                pointTempPoint, textPoint, filterLinear, markHeight, deltaX, deltaY, textHeight, textWidth);
+                            idLineTemp = new ObjectIdCollection(psrp1.Value.GetObjectIds())[0];
+                            counter = RMMethods.RM.MoveAndRotateMarkAroundPointAlongLine(tr, objectIdCollectionPoints[i], idLineTemp,
+                                pointTempPoint, textPoint, filterNotHatch, markHeight, deltaX, deltaY, textHeight, textWidth);
                         }
 
                         if (counter != 10)
@@ -472,7 +472,7 @@ namespace LorneVo
                         Teigha.Geometry.Point3d pointMoveTemp = CrossingPolygonMethod1Point21;
 
                         //Селектим рам
-                        PromptSelectionResult psr = acEd.SelectCrossingPolygon(ptTempColl, filterLinear);
+                        PromptSelectionResult psr = acEd.SelectCrossingPolygon(ptTempColl, filterNotHatch);
 
                         if (psr.Status != PromptStatus.OK)
                         {
@@ -547,7 +547,7 @@ namespace LorneVo
                             else
                             {
                                 //Ищем линейные объекты рядом с отметкой
-                                PromptSelectionResult psr1 = acEd.SelectCrossingPolygon(ptTempColl1, filterOtherSh);
+                                PromptSelectionResult psr1 = acEd.SelectCrossingPolygon(ptTempColl1, filterLinear);
                                 if (psr1.Status != PromptStatus.OK && psr1.Status != PromptStatus.Error)
                                 {
                                     counter = 10;
@@ -742,7 +742,7 @@ namespace LorneVo
                                     out CrossingPolygonMethod1Point10, out CrossingPolygonMethod1Point11, out markCenterPoint, out rotateStart, out rotateEnd);
 
                                 //Проверяем повернутую отметку на пересечения
-                                PromptSelectionResult psr2 = acEd.SelectCrossingPolygon(ptTempColl, filterLinear);
+                                PromptSelectionResult psr2 = acEd.SelectCrossingPolygon(ptTempColl, filterNotHatch);
                                 if (psr2.Status != PromptStatus.OK)
                                 {
                                     counter = 10;

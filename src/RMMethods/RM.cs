@@ -186,7 +186,7 @@ namespace RMMethods
         /// 10 - найдено свободное место, 0 - нет
         /// </summary>
         public static int MoveAndRotateMarkAroundPointAlongLine(Transaction tr, ObjectId markId, ObjectId lineId, Point3d point, Point3d textPoint,
-            SelectionFilter filterLinear, double markHeight, double deltaX, double deltaY, double textHeight, double textWidth)
+            SelectionFilter filterNotHatch, double markHeight, double deltaX, double deltaY, double textHeight, double textWidth)
         {
             Editor acEd = HostMgd.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
             Entity mark = tr.GetObject(markId, OpenMode.ForWrite) as Entity;
@@ -244,7 +244,7 @@ namespace RMMethods
                 }
 
                 Point3dCollection frame = Frame(insertion, rotate, rotate + Math.PI / 2, textWidth, textHeight);
-                PromptSelectionResult psr = acEd.SelectCrossingPolygon(frame, filterLinear);
+                PromptSelectionResult psr = acEd.SelectCrossingPolygon(frame, filterNotHatch);
                 if (psr.Status != PromptStatus.OK)
                 {
                     return 10;
