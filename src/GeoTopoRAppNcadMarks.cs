@@ -332,20 +332,20 @@ namespace LorneVo
                     SelectionFilter filterPointB = new SelectionFilter(tvsB);
 
                     Teigha.Geometry.Point3dCollection ptTempCollm = new Teigha.Geometry.Point3dCollection();
-                    Teigha.Geometry.Point3d CrossingPolygonMethod1Point = new Teigha.Geometry.Point3d(textPoint.X - deltaX, textPoint.Y - deltaY, markHeight);
-                    Teigha.Geometry.Point3d CrossingPolygonMethod1PointPolygon0 = new Teigha.Geometry.Point3d(CrossingPolygonMethod1Point.X - deltaX,
-                        CrossingPolygonMethod1Point.Y - deltaY, 0);
-                    Teigha.Geometry.Point3d CrossingPolygonMethod1PointPolygon1 = new Teigha.Geometry.Point3d(CrossingPolygonMethod1Point.X - deltaX,
-                        CrossingPolygonMethod1Point.Y + deltaY, 0);
-                    Teigha.Geometry.Point3d CrossingPolygonMethod1PointPolygon2 = new Teigha.Geometry.Point3d(CrossingPolygonMethod1Point.X + deltaX,
-                        CrossingPolygonMethod1Point.Y + deltaY, 0);
-                    Teigha.Geometry.Point3d CrossingPolygonMethod1PointPolygon3 = new Teigha.Geometry.Point3d(CrossingPolygonMethod1Point.X + deltaX,
-                        CrossingPolygonMethod1Point.Y - deltaY, 0);
+                    Teigha.Geometry.Point3d pointExpected = new Teigha.Geometry.Point3d(textPoint.X - deltaX, textPoint.Y - deltaY, markHeight);
+                    Teigha.Geometry.Point3d pointPolygon0 = new Teigha.Geometry.Point3d(pointExpected.X - deltaX,
+                        pointExpected.Y - deltaY, 0);
+                    Teigha.Geometry.Point3d pointPolygon1 = new Teigha.Geometry.Point3d(pointExpected.X - deltaX,
+                        pointExpected.Y + deltaY, 0);
+                    Teigha.Geometry.Point3d pointPolygon2 = new Teigha.Geometry.Point3d(pointExpected.X + deltaX,
+                        pointExpected.Y + deltaY, 0);
+                    Teigha.Geometry.Point3d pointPolygon3 = new Teigha.Geometry.Point3d(pointExpected.X + deltaX,
+                        pointExpected.Y - deltaY, 0);
 
-                    ptTempCollm.Add(CrossingPolygonMethod1PointPolygon0);
-                    ptTempCollm.Add(CrossingPolygonMethod1PointPolygon1);
-                    ptTempCollm.Add(CrossingPolygonMethod1PointPolygon2);
-                    ptTempCollm.Add(CrossingPolygonMethod1PointPolygon3);
+                    ptTempCollm.Add(pointPolygon0);
+                    ptTempCollm.Add(pointPolygon1);
+                    ptTempCollm.Add(pointPolygon2);
+                    ptTempCollm.Add(pointPolygon3);
                     PromptSelectionResult psrp = acEd.SelectCrossingPolygon(ptTempCollm, filterPointB);
 
 
@@ -399,19 +399,19 @@ namespace LorneVo
                         #region
                         //Уточняющее выделение
                         Teigha.Geometry.Point3dCollection ptTempCollm1 = new Teigha.Geometry.Point3dCollection();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point0 = new Teigha.Geometry.Point3d(pointTempPoint.X - 0.15,
+                        Teigha.Geometry.Point3d pointSquare0 = new Teigha.Geometry.Point3d(pointTempPoint.X - 0.15,
                             pointTempPoint.Y - 0.15, 0);
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point1 = new Teigha.Geometry.Point3d(pointTempPoint.X - 0.15,
+                        Teigha.Geometry.Point3d pointSquare1 = new Teigha.Geometry.Point3d(pointTempPoint.X - 0.15,
                             pointTempPoint.Y + 0.15, 0);
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point2 = new Teigha.Geometry.Point3d(pointTempPoint.X + 0.15,
+                        Teigha.Geometry.Point3d pointSquare2 = new Teigha.Geometry.Point3d(pointTempPoint.X + 0.15,
                             pointTempPoint.Y + 0.15, 0);
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point3 = new Teigha.Geometry.Point3d(pointTempPoint.X + 0.15,
+                        Teigha.Geometry.Point3d pointSquare3 = new Teigha.Geometry.Point3d(pointTempPoint.X + 0.15,
                             pointTempPoint.Y - 0.15, 0);
 
-                        ptTempCollm1.Add(CrossingPolygonMethod1Point0);
-                        ptTempCollm1.Add(CrossingPolygonMethod1Point1);
-                        ptTempCollm1.Add(CrossingPolygonMethod1Point2);
-                        ptTempCollm1.Add(CrossingPolygonMethod1Point3);
+                        ptTempCollm1.Add(pointSquare0);
+                        ptTempCollm1.Add(pointSquare1);
+                        ptTempCollm1.Add(pointSquare2);
+                        ptTempCollm1.Add(pointSquare3);
                         PromptSelectionResult psrp1 = acEd.SelectCrossingPolygon(ptTempCollm1, filterLinear);
 
 
@@ -448,28 +448,28 @@ namespace LorneVo
                         Teigha.Geometry.Point3dCollection ptTempColl1 = new Teigha.Geometry.Point3dCollection();
                         Teigha.Geometry.Point3d insertionNewStart = new Teigha.Geometry.Point3d();
                         Teigha.Geometry.Point3d insertionNewEnd = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point31 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point40 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point41 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point21 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point30 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point00 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point01 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point20 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point10 = new Teigha.Geometry.Point3d();
-                        Teigha.Geometry.Point3d CrossingPolygonMethod1Point11 = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d frameBottomRight = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d frameTopRight = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d frameTopLeft = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d frameBottomLeft = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d pointAtPlacement4 = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d pointAtPlacement3 = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d pointAtPlacement2 = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d pointAtPlacement5 = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d pointAtPlacement1 = new Teigha.Geometry.Point3d();
+                        Teigha.Geometry.Point3d pointAtPlacement0 = new Teigha.Geometry.Point3d();
                         Teigha.Geometry.Point3d markCenterPoint = new Teigha.Geometry.Point3d();
                         double rotateStart = 0;
                         double rotateEnd = 0;
 
                         RMMethods.RM.RamMtext(objectIdCollectionPoints[i], deltaX, deltaY, out ptTempColl, out ptTempColl1, out insertionNewStart,
-                            out insertionNewEnd, out CrossingPolygonMethod1Point31, out CrossingPolygonMethod1Point40,
-                            out CrossingPolygonMethod1Point41, out CrossingPolygonMethod1Point21, out CrossingPolygonMethod1Point30,
-                            out CrossingPolygonMethod1Point00, out CrossingPolygonMethod1Point01, out CrossingPolygonMethod1Point20,
-                            out CrossingPolygonMethod1Point10, out CrossingPolygonMethod1Point11, out markCenterPoint, out rotateStart, out rotateEnd);
+                            out insertionNewEnd, out frameBottomRight, out frameTopRight,
+                            out frameTopLeft, out frameBottomLeft, out pointAtPlacement4,
+                            out pointAtPlacement3, out pointAtPlacement2, out pointAtPlacement5,
+                            out pointAtPlacement1, out pointAtPlacement0, out markCenterPoint, out rotateStart, out rotateEnd);
 
                         //Обращаемся к раму с каждым из перебираемых расположений.
-                        Teigha.Geometry.Point3d pointMoveTemp = CrossingPolygonMethod1Point21;
+                        Teigha.Geometry.Point3d pointMoveTemp = frameBottomLeft;
 
                         //Селектим рам
                         PromptSelectionResult psr = acEd.SelectCrossingPolygon(ptTempColl, filterNotHatch);
@@ -567,7 +567,7 @@ namespace LorneVo
                                 {
                                     Point3d ptDeltaTemp;
                                     RMMethods.RM.MoveMt(objectIdCollectionPoints[i], deltaX, deltaY, insertionNewStart, insertionNewEnd,
-                                        CrossingPolygonMethod1Point41, CrossingPolygonMethod1Point21, counter, rotateStart, rotateEnd, out ptDeltaTemp);
+                                        frameTopLeft, frameBottomLeft, counter, rotateStart, rotateEnd, out ptDeltaTemp);
 
                                     if (objectTempMark.ObjectId.ObjectClass.DxfName == "MTEXT")
                                     {
@@ -699,30 +699,30 @@ namespace LorneVo
                                 }
                                 else if (counter == 1)
                                 {
-                                    pointOfAssosiationTemp = CrossingPolygonMethod1Point11;
+                                    pointOfAssosiationTemp = pointAtPlacement0;
                                 }
                                 else if (counter == 2)
                                 {
-                                    pointOfAssosiationTemp = CrossingPolygonMethod1Point10;
+                                    pointOfAssosiationTemp = pointAtPlacement1;
                                 }
                                 else if (counter == 3)
                                 {
-                                    pointOfAssosiationTemp = CrossingPolygonMethod1Point01;
+                                    pointOfAssosiationTemp = pointAtPlacement2;
                                 }
                                 else if (counter == 4)
                                 {
-                                    pointOfAssosiationTemp = CrossingPolygonMethod1Point00;
+                                    pointOfAssosiationTemp = pointAtPlacement3;
                                 }
                                 else if (counter == 5)
                                 {
-                                    pointOfAssosiationTemp = CrossingPolygonMethod1Point30;
+                                    pointOfAssosiationTemp = pointAtPlacement4;
                                 }
                                 else if (counter == 6)
                                 {
-                                    pointOfAssosiationTemp = CrossingPolygonMethod1Point20;
+                                    pointOfAssosiationTemp = pointAtPlacement5;
                                 }
 
-                                textPointPlace = CrossingPolygonMethod1Point21.RotateBy(rotate, Teigha.Geometry.Vector3d.ZAxis, pointOfAssosiationTemp);
+                                textPointPlace = frameBottomLeft.RotateBy(rotate, Teigha.Geometry.Vector3d.ZAxis, pointOfAssosiationTemp);
 
                                 if (objectTempMark.ObjectId.ObjectClass.DxfName == "MTEXT")
                                 {
@@ -736,10 +736,10 @@ namespace LorneVo
                                 }
 
                                 RMMethods.RM.RamMtext(objectIdCollectionPoints[i], deltaX, deltaY, out ptTempColl, out ptTempColl1, out insertionNewStart,
-                                    out insertionNewEnd, out CrossingPolygonMethod1Point31, out CrossingPolygonMethod1Point40,
-                                    out CrossingPolygonMethod1Point41, out CrossingPolygonMethod1Point21, out CrossingPolygonMethod1Point30,
-                                    out CrossingPolygonMethod1Point00, out CrossingPolygonMethod1Point01, out CrossingPolygonMethod1Point20,
-                                    out CrossingPolygonMethod1Point10, out CrossingPolygonMethod1Point11, out markCenterPoint, out rotateStart, out rotateEnd);
+                                    out insertionNewEnd, out frameBottomRight, out frameTopRight,
+                                    out frameTopLeft, out frameBottomLeft, out pointAtPlacement4,
+                                    out pointAtPlacement3, out pointAtPlacement2, out pointAtPlacement5,
+                                    out pointAtPlacement1, out pointAtPlacement0, out markCenterPoint, out rotateStart, out rotateEnd);
 
                                 //Проверяем повернутую отметку на пересечения
                                 PromptSelectionResult psr2 = acEd.SelectCrossingPolygon(ptTempColl, filterNotHatch);
@@ -823,15 +823,15 @@ namespace LorneVo
                                 }
 
                                 RMMethods.RM.RamMtext(objectIdCollectionPoints[i], deltaX, deltaY, out ptTempColl, out ptTempColl1, out insertionNewStart,
-                                    out insertionNewEnd, out CrossingPolygonMethod1Point31, out CrossingPolygonMethod1Point40,
-                                    out CrossingPolygonMethod1Point41, out CrossingPolygonMethod1Point21, out CrossingPolygonMethod1Point30,
-                                    out CrossingPolygonMethod1Point00, out CrossingPolygonMethod1Point01, out CrossingPolygonMethod1Point20,
-                                    out CrossingPolygonMethod1Point10, out CrossingPolygonMethod1Point11, out markCenterPoint, out rotateStart, out rotateEnd);
+                                    out insertionNewEnd, out frameBottomRight, out frameTopRight,
+                                    out frameTopLeft, out frameBottomLeft, out pointAtPlacement4,
+                                    out pointAtPlacement3, out pointAtPlacement2, out pointAtPlacement5,
+                                    out pointAtPlacement1, out pointAtPlacement0, out markCenterPoint, out rotateStart, out rotateEnd);
 
                                 //У одной точки с которой работаем определяем окружающие точки:
                                 Point3d ptDeltaTemp1;
                                 RMMethods.RM.MoveMt(objectIdCollectionPoints[i], deltaX, deltaY, insertionNewStart, insertionNewEnd,
-                                    CrossingPolygonMethod1Point41, CrossingPolygonMethod1Point21, counter, rotateStart, rotateEnd, out ptDeltaTemp1);
+                                    frameTopLeft, frameBottomLeft, counter, rotateStart, rotateEnd, out ptDeltaTemp1);
 
                                 if (objectTempMark.ObjectId.ObjectClass.DxfName == "MTEXT")
                                 {

@@ -62,15 +62,17 @@ namespace RMMethods
         /// центр, направления осей отметки и положения точки отметки при каждом из шести размещений рамки
         /// </summary>
         public static void RamMtext(ObjectId markId, double deltaX, double deltaY, out Point3dCollection frame, out Point3dCollection zone,
-            out Point3d insertionNewStart, out Point3d insertionNewEnd, out Point3d p31, out Point3d p40, out Point3d p41, out Point3d p21,
-            out Point3d p30, out Point3d p00, out Point3d p01, out Point3d p20, out Point3d p10, out Point3d p11,
+            out Point3d insertionNewStart, out Point3d insertionNewEnd,
+            out Point3d frameBottomRight, out Point3d frameTopRight, out Point3d frameTopLeft, out Point3d frameBottomLeft,
+            out Point3d pointAtPlacement4, out Point3d pointAtPlacement3, out Point3d pointAtPlacement2,
+            out Point3d pointAtPlacement5, out Point3d pointAtPlacement1, out Point3d pointAtPlacement0,
             out Point3d markCenterPoint, out double rotateStart, out double rotateEnd)
         {
             Entity mark = markId.GetObject(OpenMode.ForWrite) as Entity;
             double width, height;
             if (mark is MText markM)
             {
-                p21 = markM.Location;
+                frameBottomLeft = markM.Location;
                 rotateStart = markM.Rotation;
                 width = markM.ActualWidth;
                 height = markM.ActualHeight;
@@ -78,7 +80,7 @@ namespace RMMethods
             else
             {
                 DBText markD = (DBText)mark;
-                p21 = markD.Position;
+                frameBottomLeft = markD.Position;
                 rotateStart = markD.Rotation;
                 markD.Rotation = 0;
                 width = (markD.Bounds.Value.MaxPoint.X - markD.Bounds.Value.MinPoint.X) * 1.04;
@@ -87,28 +89,28 @@ namespace RMMethods
             }
             rotateEnd = rotateStart + Math.PI / 2;
 
-            frame = Frame(p21, rotateStart, rotateEnd, width, height);
-            zone = Frame(PointUV(p21, rotateStart, rotateEnd, -height, -height), rotateStart, rotateEnd, width + 2 * height, 3 * height);
-            p31 = frame[1];
-            p40 = frame[2];
-            p41 = frame[3];
-            insertionNewStart = p21;
-            insertionNewEnd = p31;
-            markCenterPoint = PointUV(p21, rotateStart, rotateEnd, width / 2, height / 2);
+            frame = Frame(frameBottomLeft, rotateStart, rotateEnd, width, height);
+            zone = Frame(PointUV(frameBottomLeft, rotateStart, rotateEnd, -height, -height), rotateStart, rotateEnd, width + 2 * height, 3 * height);
+            frameBottomRight = frame[1];
+            frameTopRight = frame[2];
+            frameTopLeft = frame[3];
+            insertionNewStart = frameBottomLeft;
+            insertionNewEnd = frameBottomRight;
+            markCenterPoint = PointUV(frameBottomLeft, rotateStart, rotateEnd, width / 2, height / 2);
 
             //Точка отметки, если рамка стоит в размещении 0..5
             Point3d[] points = new Point3d[6];
             for (int number = 0; number < 6; number++)
             {
                 double[] offset = Placement(number, deltaX, deltaY, width, height);
-                points[number] = PointUV(p21, rotateStart, rotateEnd, -offset[0], -offset[1]);
+                points[number] = PointUV(frameBottomLeft, rotateStart, rotateEnd, -offset[0], -offset[1]);
             }
-            p11 = points[0];
-            p10 = points[1];
-            p01 = points[2];
-            p00 = points[3];
-            p30 = points[4];
-            p20 = points[5];
+            pointAtPlacement0 = points[0];
+            pointAtPlacement1 = points[1];
+            pointAtPlacement2 = points[2];
+            pointAtPlacement3 = points[3];
+            pointAtPlacement4 = points[4];
+            pointAtPlacement5 = points[5];
         }
 
         /// <summary>
@@ -132,18 +134,18 @@ namespace RMMethods
         /// точка вставки для следующей попытки: рамка стоит в размещении counter - 1, переносим ее в размещение counter
         /// </summary>
         public static void MoveMt(ObjectId markId, double deltaX, double deltaY, Point3d insertionNewStart, Point3d insertionNewEnd,
-            Point3d p41, Point3d p21, int counter, double rotateStart, double rotateEnd, out Point3d newInsertion)
+            Point3d frameTopLeft, Point3d frameBottomLeft, int counter, double rotateStart, double rotateEnd, out Point3d newInsertion)
         {
             if (counter >= 6)
             {
-                newInsertion = p21;
+                newInsertion = frameBottomLeft;
                 return;
             }
             double width = insertionNewStart.DistanceTo(insertionNewEnd);
-            double height = p21.DistanceTo(p41);
+            double height = frameBottomLeft.DistanceTo(frameTopLeft);
             double[] from = Placement(counter - 1, deltaX, deltaY, width, height);
             double[] to = Placement(counter, deltaX, deltaY, width, height);
-            newInsertion = PointUV(p21, rotateStart, rotateEnd, to[0] - from[0], to[1] - from[1]);
+            newInsertion = PointUV(frameBottomLeft, rotateStart, rotateEnd, to[0] - from[0], to[1] - from[1]);
         }
 
         /// <summary>
