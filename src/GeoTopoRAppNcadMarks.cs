@@ -215,7 +215,7 @@ namespace LorneVo
             Teigha.DatabaseServices.MText MTextTemp = new Teigha.DatabaseServices.MText();
             Teigha.DatabaseServices.DBText TextTemp = new Teigha.DatabaseServices.DBText();
 
-            bool isTextOrMtextTemp = true; //проверка текст в отметке число или нет
+            bool isTextNumberTemp = true; //проверка текст в отметке число или нет
             double textRotate = 0;
             string textMarkTemp = null;
             double textHeight = 1.0;
@@ -269,7 +269,7 @@ namespace LorneVo
                     if (objectTempMark.ObjectId.ObjectClass.DxfName == "TEXT")
                     {
                         TextTemp = objectTempMark as DBText;
-                        isTextOrMtextTemp = double.TryParse(TextTemp.TextString, out double textToValueTemp);
+                        isTextNumberTemp = double.TryParse(TextTemp.TextString, out double textToValueTemp);
                         textRotate = TextTemp.Rotation;
                         textMarkTemp = TextTemp.TextString;
                         textPoint = TextTemp.Position;
@@ -293,7 +293,7 @@ namespace LorneVo
                     {
                         MTextTemp = objectTempMark as Teigha.DatabaseServices.MText;
                         // Ищем переводимость в число
-                        isTextOrMtextTemp = double.TryParse(MTextTemp.Text, out double textToValueTemp);
+                        isTextNumberTemp = double.TryParse(MTextTemp.Text, out double textToValueTemp);
 
 
                         textRotate = MTextTemp.Rotation;
@@ -307,7 +307,7 @@ namespace LorneVo
                         textWidth = MTextTemp.ActualWidth;
                     }
 
-                    if (isTextOrMtextTemp)
+                    if (isTextNumberTemp)
                     {
                         //Делаем текст в число
                         markHeight = Convert.ToDouble(textMarkTemp);
