@@ -322,11 +322,11 @@ namespace LorneVo
                     TypedValue[] tvsB = new TypedValue[1];
                     if (blockName == " ")
                     {
-                        tvsB.SetValue(new TypedValue(Convert.ToInt16(DxfCode.Start), "POINT"), 0);
+                        tvsB.SetValue(new TypedValue((int)DxfCode.Start, "POINT"), 0);
                     }
                     else
                     {
-                        tvsB.SetValue(new TypedValue(Convert.ToInt16(DxfCode.Start), "INSERT"), 0);
+                        tvsB.SetValue(new TypedValue((int)DxfCode.Start, "INSERT"), 0);
                     }
 
                     SelectionFilter filterPointB = new SelectionFilter(tvsB);
